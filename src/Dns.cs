@@ -24,10 +24,13 @@ public static class Dns
 
     /// <summary>
     /// Only IPv4 resolvers from interfaces that are up and not loopback are used, in the order the
-    /// adapters list them, followed by the public fallbacks with duplicates removed.
+    /// adapters list them, followed by the public fallbacks with duplicates removed. MAILVET_DNS
+    /// (comma-separated IPv4 addresses), when set, names the only resolvers used.
     /// </summary>
     private static IPAddress[] Servers()
     {
+        if (Environment.GetEnvironmentVariable("MAILVET_DNS") is { Length: > 0 } set)
+            return set.Split(',').Select(s => IPAddress.Parse(s.Trim())).ToArray();
         var list = new List<IPAddress>();
         try
         {
@@ -179,8 +182,8 @@ public static class Dns
                 var label = Names.TryGetValue(t, out var n) ? n : t.ToString();
                 switch (t)
                 {
-                    case A: rows.Add(new(label, new IPAddress(m.AsSpan(p, 4)).ToString(), ttl)); break;
-                    case AAAA: rows.Add(new(label, new IPAddress(m.AsSpan(p, 16)).ToString(), ttl)); break;
+                    case A: rows.Add(new(label, new IPAddress(m.AsSpan(p, 4).ToArray()).ToString(), ttl)); break;
+                    case AAAA: rows.Add(new(label, new IPAddress(m.AsSpan(p, 16).ToArray()).ToString(), ttl)); break;
                     case MX:
                         var pp = p + 2; var ex = ReadName(m, ref pp);
                         // The first two bytes of MX data hold the preference, and the exchange

@@ -217,7 +217,7 @@ public static class LocalEngine
     /// <summary>
     /// RCPT probe against up to five MX hosts. MAIL FROM is the null sender unless one is configured.
     /// </summary>
-    public static async Task<SmtpProbe> Probe(List<string> hosts, string email, bool catchAll, LocalOptions o, CancellationToken ct)
+    public static async Task<SmtpProbe> Probe(List<string> hosts, string email, bool catchAll, LocalOptions o, CancellationToken ct = default)
     {
         var domain = email[(email.LastIndexOf('@') + 1)..];
         // Without a configured HELO name the machine name plus ".local" is used, e.g.

@@ -7,7 +7,8 @@ internal static class Program
 {
     internal const string Name = "MailVet", TestSuffix = "";
     internal static readonly string Version = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
-    private static readonly string Me = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+    private static readonly string Me = Environment.OSVersion.Platform == PlatformID.Win32NT
+        ? WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName : Environment.UserName;
     private static readonly string PipeName = "MailVet-ui-" + Me;
 
     [STAThread]
@@ -78,4 +79,23 @@ internal static class Program
         { IsBackground = true, Name = "single-instance" }.Start();
     }
 
+}
+
+/// <summary>What the newer WinForms project template generates for Program; written by hand for net48.</summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
+
+internal static class PipeOptionsCompat
+{
+    // net48 lacks CurrentUserOnly and its pipe constructors refuse unknown flags; the pipe's name already carries the user.
+    extension(PipeOptions)
+    {
+        public static PipeOptions CurrentUserOnly => PipeOptions.None;
+    }
 }
