@@ -23,11 +23,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
-            if (CoreWebView2 is null)
-            {
-                if (CreationProperties?.UserDataFolder is { } dir) Directory.CreateDirectory(dir);
-                CoreWebView2 = new CoreWebView2(this);
-            }
+            CoreWebView2 ??= new CoreWebView2(this);
             return Task.CompletedTask;
         }
     }

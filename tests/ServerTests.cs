@@ -7,25 +7,29 @@ namespace MailVet.Tests;
 [Collection("env")]
 public class ServerTests
 {
-    private static async Task<Page> Connected(string url, string key)
+    /// <summary>Starts the stand-in server (key "k"), then runs the test on a page saved to use it.</summary>
+    private static async Task OnServer(string scopes, int bulkMax, int limit, Func<Page, string, Task> test)
     {
-        var page = new Page();
-        await page.Settings(new { key, serverBase = url, checkWeb = false });
-        return page;
+        var (url, server) = Env.Server("k", scopes, bulkMax, limit);
+        try
+        {
+            var page = new Page();
+            await page.Settings(new { key = "k", serverBase = url, checkWeb = false });
+            await test(page, url);
+        }
+        finally { server.Kill(); }
     }
 
     private static JsonElement Req(object o) => JsonSerializer.SerializeToElement(o);
 
     [Fact]
-    public async Task ConnectCheckAndRunAListInChunks()
-    {
-        var (url, server) = Env.Server("right-key", "verify", 2, 100);
-        try
+    public Task ConnectCheckAndRunAListInChunks() => OnServer("verify", 2, 100, async (page, url) =>
         {
-            Page page = await Connected(url, "wrong-key");
+            await page.Settings(new { key = "wrong-key", serverBase = url, engine = "local" });
             Assert.StartsWith("The server refused the API key", (string?)page.Last("state")["server"]!["error"]);
+            Assert.Equal("local", (string?)page.Last("state")["prefs"]!["engine"]);
 
-            await page.Settings(new { key = "right-key", serverBase = url.Replace("http://", "HTTP://") + "/" });
+            await page.Settings(new { key = "k", serverBase = url.Replace("http://", "HTTP://") + "/" });
             JsonNode state = page.Last("state");
             Assert.Equal("server", (string?)state["prefs"]!["engine"]);
             Assert.Equal(url + "/MailVet/api/v1/emailstudio", (string?)state["prefs"]!["serverBase"]);
@@ -45,17 +49,11 @@ public class ServerTests
             Assert.All(job.Results, x => Assert.Equal("server", x!.source));
             Assert.Equal(new[] { "a@acme.test", "c@nomail.test", "e@acme.test" }, job.Results.Where((_, i) => i % 2 == 0).Select(x => x!.email));
             Assert.Equal("no_mx", job.Results[2]!.status);
-        }
-        finally { server.Kill(); }
-    }
+        });
 
     [Fact]
-    public async Task ServerBlocklistAndTools()
-    {
-        var (url, server) = Env.Server("k", "verify,mailboxes,warmup,reports", 10, 100);
-        try
+    public Task ServerBlocklistAndTools() => OnServer("verify,mailboxes,warmup,reports", 10, 100, async (page, _) =>
         {
-            Page page = await Connected(url, "k");
             await page.C.Blocklist("add", "Spam.test");
             Assert.Equal("server", (string?)page.Last("blocklist")["where"]);
             Assert.Equal("spam.test", (string?)page.Last("blocklist")["entries"]!.AsArray().Single());
@@ -84,17 +82,11 @@ public class ServerTests
 
             await page.C.ServerTool("mailboxAdd", Req(new { tool = "mailboxAdd", email = "desk@acme.test", password = "long enough" }));
             Assert.Contains("already exists", (string?)page.Last("toolError")["message"]);
-        }
-        finally { server.Kill(); }
-    }
+        });
 
     [Fact]
-    public async Task RefusedScopeAndDailyLimitReachThePage()
-    {
-        var (url, server) = Env.Server("k", "verify", 2, 3);
-        try
+    public Task RefusedScopeAndDailyLimitReachThePage() => OnServer("verify", 2, 3, async (page, _) =>
         {
-            Page page = await Connected(url, "k");
             await page.C.ServerTool("usage", Req(new { tool = "usage" }));
             Assert.StartsWith("Your API key isn't allowed to do this", (string?)page.Last("toolError")["message"]);
 
@@ -104,9 +96,7 @@ public class ServerTests
             Job job = page.Until(id, "paused");
             Assert.StartsWith("Daily limit reached", job.Note);
             Assert.Equal(3, job.Results.Count(r => r is not null));
-        }
-        finally { server.Kill(); }
-    }
+        });
 
     [Fact]
     public async Task DetectReadsTheAddressAndReportsAStoppedServer()
