@@ -71,7 +71,13 @@ public sealed class ServerClient
         catch (ApiError e) { return (url, null, e.Message); }
     }
 
-    private static T Read<T>(JsonObject o) => o.Deserialize<T>(Web) ?? throw new ApiError(0, "The server sent an empty reply.");
+    private const string Unreadable = "The server's reply wasn't understood — is this a MailVet server address?";
+
+    private static T Read<T>(JsonObject o)
+    {
+        try { return o.Deserialize<T>(Web) ?? throw new JsonException(); }
+        catch (JsonException) { throw new ApiError(0, Unreadable); }
+    }
 
     private static VerifyResult Mark(VerifyResult r) { r.source = "server"; return r; }
 
@@ -100,7 +106,7 @@ public sealed class ServerClient
             JsonObject? o = null;
             try { o = JsonNode.Parse(text) as JsonObject; } catch (JsonException) { }
             if (res.IsSuccessStatusCode)
-                return o ?? throw new ApiError((int)res.StatusCode, "The server's reply wasn't understood — is this a MailVet server address?");
+                return o ?? throw new ApiError((int)res.StatusCode, Unreadable);
             string msg = o?["error"]?.ToString() is { Length: > 0 } err ? err : $"The server answered {(int)res.StatusCode} {res.ReasonPhrase}.";
             throw new ApiError((int)res.StatusCode, (int)res.StatusCode switch
             {
