@@ -48,8 +48,8 @@ public static class Rules
         string local = email![..at], domain = email[(at + 1)..].ToLowerInvariant();
         if (Common.Contains(domain)) return null;
         // One slip anywhere, or two in a longer name, is taken as a typo.
-        string? best = Common.OrderBy(c => Distance(domain, c)).First();
-        if (Distance(domain, best) > (domain.Length >= 10 ? 2 : 1)) best = null;
+        var (nearest, slips) = Common.Select(c => (c, Distance(domain, c))).OrderBy(p => p.Item2).First();
+        string? best = slips <= (domain.Length >= 10 ? 2 : 1) ? nearest : null;
         if (best is null)
         {
             int dot = domain.LastIndexOf('.');
@@ -84,11 +84,14 @@ public static class Rules
         "press", "media", "newsletter", "root", "service", "feedback",
     };
 
-    public static bool IsRole(string local)
+    public static bool IsRole(string local) => Roles.Contains(Untagged(local));
+
+    // The mailbox name without its +tag, lower-cased.
+    private static string Untagged(string local)
     {
         local = (local ?? "").ToLowerInvariant();
         int plus = local.IndexOf('+');
-        return Roles.Contains(plus > 0 ? local[..plus] : local);
+        return plus > 0 ? local[..plus] : local;
     }
 
     // ---- free-mail and disposable lists ----
@@ -184,10 +187,7 @@ public static class Rules
     /// <summary>False when the local part breaks the provider's username rules, true when it fits, null when they aren't known.</summary>
     public static bool? ProviderFormatOk(string provider, string local)
     {
-        if (!Usernames.TryGetValue(provider ?? "", out var rx)) return null;
-        local = (local ?? "").ToLowerInvariant();
-        int plus = local.IndexOf('+');
-        return rx.IsMatch(plus > 0 ? local[..plus] : local);
+        return Usernames.TryGetValue(provider ?? "", out var rx) ? rx.IsMatch(Untagged(local)) : null;
     }
 
     // ---- score ----
