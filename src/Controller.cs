@@ -239,7 +239,10 @@ public sealed class Controller
         catch (Exception e) { Toast("Couldn't read that file: " + e.Message, "err"); }
     }
 
-    private void SaveJob(Job j) => Store.WriteJson(Path.Combine("jobs", j.Id + ".json"), j);
+    private void SaveJob(Job j)
+    {
+        if (_jobs.ContainsKey(j.Id)) Store.WriteJson(Path.Combine("jobs", j.Id + ".json"), j);
+    }
 
     public void StartJob(string id, string[]? redo = null)
     {
@@ -277,8 +280,8 @@ public sealed class Controller
     {
         PauseJob(id);
         _jobs.Remove(id);
-        // Cancelling does not wait for Run, so a running job's finally block can still save and
-        // recreate this file.
+        // Cancelling does not wait for Run, but SaveJob skips a list no longer in _jobs, so a
+        // running job's later saves don't recreate this file.
         try { File.Delete(Path.Combine(Store.JobsDir, id + ".json")); } catch { }
         Push();
     }

@@ -93,6 +93,24 @@ public class LocalJobsTests
     }
 
     [Fact]
+    public async Task ListDeletedWhileRunningStaysDeleted()
+    {
+        Page page = await Local();
+        page.C.ImportPaste(string.Join("\n", Enumerable.Range(0, 40).Select(i => $"p{i}@acme.test")));
+        string id = (string)page.Last("jobCreated")["data"]!["id"]!;
+        page.C.StartJob(id);
+        page.C.DeleteJob(id);
+        // Run's last word: the jobProgress its finally block posts after its last save.
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!page.All("jobProgress").Any(p => (string?)p["data"]!["id"] == id && (int)p["eta"]! == -1))
+        {
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(60), "the run never ended");
+            Thread.Sleep(50);
+        }
+        Assert.Null(new Controller().GetJob(id));
+    }
+
+    [Fact]
     public async Task FinderMovesOnOnlyPastAClearInvalid()
     {
         Page page = await Local();
