@@ -71,12 +71,18 @@ public sealed class Page
     /// <summary>Polls until the list with this id reaches the state, then returns it.</summary>
     public Job Until(string id, string state)
     {
+        Wait(() => C.GetJob(id)!.State == state, () => $"list {id} stayed {C.GetJob(id)!.State}");
+        return C.GetJob(id)!;
+    }
+
+    /// <summary>Polls for up to a minute until done() holds; fails with why() otherwise.</summary>
+    public static void Wait(Func<bool> done, Func<string> why)
+    {
         var sw = Stopwatch.StartNew();
-        while (C.GetJob(id)!.State != state)
+        while (!done())
         {
-            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(60), $"list {id} stayed {C.GetJob(id)!.State}");
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(60), why());
             Thread.Sleep(50);
         }
-        return C.GetJob(id)!;
     }
 }

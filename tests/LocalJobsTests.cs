@@ -101,12 +101,8 @@ public class LocalJobsTests
         page.C.StartJob(id);
         page.C.DeleteJob(id);
         // Run's last word: the jobProgress its finally block posts after its last save.
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!page.All("jobProgress").Any(p => (string?)p["data"]!["id"] == id && (int)p["eta"]! == -1))
-        {
-            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(60), "the run never ended");
-            Thread.Sleep(50);
-        }
+        Page.Wait(() => page.All("jobProgress").Any(p => (string?)p["data"]!["id"] == id && (int)p["eta"]! == -1),
+            () => "the run never ended");
         Assert.Null(new Controller().GetJob(id));
     }
 
