@@ -80,7 +80,7 @@ public sealed class Controller
         // Counts and the heat map cover both single checks and every checked row of every list;
         // unchecked (null) rows are left out.
         List<VerifyResult> all = _history.Concat(_jobs.Values.SelectMany(
-            j => j.Results.Where(r => r is not null))).ToList();
+            j => j.Results.ToArray().Where(r => r is not null))).ToList();
         // Fourteen UTC days ending today: AddDays(-13) plus today gives days 0 to 13, one entry
         // per day even when empty.
         DateTime since = DateTime.UtcNow.AddDays(-13).Date;
@@ -305,7 +305,10 @@ public sealed class Controller
             if (now - lastPush > 300)
             {
                 lastPush = now;
-                int done = j.Results.Count(x => x is not null);
+                // A copy, because other checks write Results meanwhile and a List can't be
+                // enumerated while it changes.
+                VerifyResult?[] seen = j.Results.ToArray();
+                int done = seen.Count(x => x is not null);
                 // Elapsed time has a floor of half a second, so the first results do not produce a
                 // huge rate.
                 double rate = (done - doneAtStart) / Math.Max(0.5, sw.Elapsed.TotalSeconds);
@@ -315,7 +318,7 @@ public sealed class Controller
                     data = j.Summary(),
                     rate,
                     eta = (int)Math.Max(0, rate > 0 ? (j.Emails.Count - done) / rate : -1),
-                    flash = j.Results.Select((x, k) => (x, k)).Where(p => p.x is not null)
+                    flash = seen.Select((x, k) => (x, k)).Where(p => p.x is not null)
                         .TakeLast(6).Select(p => new { i = p.k, email = p.x!.email, status = p.x!.status, score = p.x!.score }),
                 });
             }

@@ -90,6 +90,13 @@ public class LocalJobsTests
         string[] lines = File.ReadAllLines(csv);
         Assert.StartsWith("email,status,score", lines[0]);
         Assert.StartsWith("dee@acme.test,risky,45,", lines[2]);
+
+        // Many domains, so many checks finish at once while progress is counted.
+        page.C.ImportPaste(string.Join("\n", Enumerable.Range(0, 2000).Select(i => $"p{i}@d{i % 200}.test")));
+        string many = (string)page.Last("jobCreated")["data"]!["id"]!;
+        page.C.StartJob(many);
+        Page.Wait(() => page.C.GetJob(many)!.State != "running", () => "the run never ended");
+        Assert.Equal(("done", ""), (page.C.GetJob(many)!.State, page.C.GetJob(many)!.Note));
     }
 
     [Fact]
