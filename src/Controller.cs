@@ -549,13 +549,13 @@ public sealed class Controller
                 // whole inspection.
                 try { return await Dns.Query(n, type); } catch { return new(); }
             }
-            var a = await Q(domain, 1);       // A
-            var aaaa = await Q(domain, 28);   // AAAA
-            var ns = await Q(domain, 2);      // NS
-            var txt = await Q(domain, 16);    // TXT
-            string? dmarc = (await Q("_dmarc." + domain, 16)).FirstOrDefault(r => r.Value.StartsWith("v=DMARC1", StringComparison.OrdinalIgnoreCase))?.Value;
-            string? bimi = (await Q("default._bimi." + domain, 16)).FirstOrDefault(r => r.Value.StartsWith("v=BIMI1", StringComparison.OrdinalIgnoreCase))?.Value;
-            string? sts = (await Q("_mta-sts." + domain, 16)).FirstOrDefault(r => r.Value.StartsWith("v=STSv1", StringComparison.OrdinalIgnoreCase))?.Value;
+            var a = await Q(domain, Dns.A);
+            var aaaa = await Q(domain, Dns.AAAA);
+            var ns = await Q(domain, Dns.NS);
+            var txt = await Q(domain, Dns.TXT);
+            string? dmarc = (await Q("_dmarc." + domain, Dns.TXT)).FirstOrDefault(r => r.Value.StartsWith("v=DMARC1", StringComparison.OrdinalIgnoreCase))?.Value;
+            string? bimi = (await Q("default._bimi." + domain, Dns.TXT)).FirstOrDefault(r => r.Value.StartsWith("v=BIMI1", StringComparison.OrdinalIgnoreCase))?.Value;
+            string? sts = (await Q("_mta-sts." + domain, Dns.TXT)).FirstOrDefault(r => r.Value.StartsWith("v=STSv1", StringComparison.OrdinalIgnoreCase))?.Value;
             string? spf = txt.FirstOrDefault(r => r.Value.StartsWith("v=spf1", StringComparison.OrdinalIgnoreCase))?.Value;
             string provider = Rules.Provider(domain, mx.Select(m => m.host), out bool viaMx);
             bool? catchAll = null;
