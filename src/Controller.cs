@@ -110,7 +110,7 @@ public sealed class Controller
             env = new { port25 = LocalEngine.Port25Open, free = Rules.FreeCount,
                         disposable = Rules.DisposableCount, localBlock = _localBlock },
             server = new { configured = Server.Configured, info = _serverInfo, error = _serverError,
-                           scopes = ((_serverInfo?["scopes"] as JsonArray)?.Select(x => x?.ToString()).ToArray()) ?? Array.Empty<string>() },
+                           scopes = Scopes },
             counts = new
             {
                 checks = all.Count,
