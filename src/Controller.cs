@@ -633,7 +633,7 @@ public sealed class Controller
 
         if (S("engine", ref m) is { } e && e is "local" or "server") Prefs.Engine = e;
         // A blank key is ignored; clearing the key only happens through clearKey.
-        if (S("key", ref m) is { } k1 && k1.Trim().Length > 0) { _key = k1.Trim(); Store.SaveKey(_key); }
+        if (S("key", ref m) is { } key && key.Trim().Length > 0) { _key = key.Trim(); Store.SaveKey(_key); }
         if (B("clearKey", ref m) == true) { _key = ""; Store.SaveKey(""); _serverInfo = null; _serverError = ""; }
         if (S("serverBase", ref m) is { } sb)
         {
