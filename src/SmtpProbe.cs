@@ -1,5 +1,3 @@
-using System.Diagnostics; using System.IO; using System.Net; using System.Net.Sockets; using System.Text;
-
 namespace MailVet;
 
 /// <summary>
